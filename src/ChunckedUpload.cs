@@ -59,7 +59,7 @@ namespace ixnevia.plugins
         {
           appId = appId,
           origin = origin,
-          localFile = new FileInfo(localFile),
+          localFile = string.IsNullOrEmpty(localFile) ? null : new FileInfo(localFile),
           maxBytesPerSecond = bytesPerSecond,
           onError = _onError,
           onProgress = _onProgress
@@ -84,16 +84,12 @@ namespace ixnevia.plugins
           callback(false, "can only upload 1 file at a time");
           return;
         }
+        _uploading = true;
       }
 
       // inform caller of the result
       callback(true, "");
 
-      lock (_uploadingLock)
-      {
-        _uploading = true;
-      }
-      
       var uploader = new S3ChunkedUploader(parameters);
       
       // Blocks this worker until the whole file is sent and the reply is read.
@@ -228,6 +224,8 @@ namespace ixnevia.plugins
         request.Method = kPost;
         request.ContentType = kAppFormUrlEncodedContentType;
         request.Timeout = (int)kRequestTimeoutInMilliseconds;
+        // Each chunk leaves when it is written instead of the whole body at GetResponse.
+        ((HttpWebRequest)request).AllowWriteStreamBuffering = false;
         return request;
       }
       catch (Exception e)
@@ -259,6 +257,7 @@ namespace ixnevia.plugins
 
         // upload single chunk
         requestStream.Write(bytesBuffer, 0, (int)bytesThisTime);
+        requestStream.Flush();
 
         // calculate progress %
         float progress = (float)bytesUploadedSoFar / (float)fileStream.Length;
