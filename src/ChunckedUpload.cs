@@ -182,18 +182,20 @@ namespace ixnevia.plugins
         return false;
       }
 
-      // FileShare.ReadWrite lets other processes keep the file open for writing while it is read.
-      using (FileStream fileStream = new FileStream(_parameters.localFile.FullName,FileMode.Open,FileAccess.Read,FileShare.ReadWrite))
+      try
       {
-        try
+        // FileShare.ReadWrite lets other processes keep the file open for writing while it is read.
+        using (FileStream fileStream = new FileStream(_parameters.localFile.FullName,FileMode.Open,FileAccess.Read,FileShare.ReadWrite))
         {
           UploadFile(request, fileStream);
         }
-        catch (Exception e)
-        {
-          SafeOnError(e.Message);
-          return false;
-        }
+      }
+      catch (Exception e)
+      {
+        // Closes the request stream and its connection when a write failed.
+        request.Abort();
+        SafeOnError(e.Message);
+        return false;
       }
 
       HttpStatusCode httpStatus;
@@ -289,9 +291,10 @@ namespace ixnevia.plugins
       // A thrown exception, including a failing HTTP status, leaves this value. Run then also
       // reports it as an error, so onError is called twice.
       code = HttpStatusCode.InternalServerError;
+      WebResponse response = null;
       try
       {
-        WebResponse response = request.GetResponse();
+        response = request.GetResponse();
         code = ((HttpWebResponse)response).StatusCode;
         Stream dataStream = response.GetResponseStream();
         StreamReader reader = new StreamReader(dataStream);
@@ -303,6 +306,8 @@ namespace ixnevia.plugins
       }
       catch (Exception e)
       {
+        // An error status gives its response with the exception; closing it frees the connection.
+        (response ?? (e as WebException)?.Response)?.Close();
         SafeOnError(e.Message);
         return string.Empty;
       }

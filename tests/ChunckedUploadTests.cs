@@ -112,5 +112,19 @@ public class ChunckedUploadTests : IDisposable
     Thread.Sleep(200);
     Assert.Contains(errors, e => ((string)e).Contains("refused"));
     Assert.Null(reply);
+
+    // A file that another process holds open without sharing cannot be opened.
+    string locked = WriteFile("locked.bin", 10);
+    errors.Clear();
+    ended.Reset();
+    using (new FileStream(locked, FileMode.Open, FileAccess.Read, FileShare.None))
+    {
+      Assert.Equal((true, ""), Upload("app", locked, 1000).Result);
+      Assert.True(ended.Wait(Wait));
+    }
+    Assert.Null(reply);
+    // The failed upload frees the instance for the next one.
+    Thread.Sleep(200);
+    Assert.Equal((true, ""), Upload("app", locked, 1000).Result);
   }
 }
