@@ -113,9 +113,8 @@ public class ChunckedUploadTests : IDisposable
     Assert.Contains(errors, e => ((string)e).Contains("refused"));
     Assert.Null(reply);
 
-    // A file that another process holds open without sharing cannot be opened.
+    // A file that another handle holds open without sharing cannot be opened.
     string locked = WriteFile("locked.bin", 10);
-    errors.Clear();
     ended.Reset();
     using (new FileStream(locked, FileMode.Open, FileAccess.Read, FileShare.None))
     {
