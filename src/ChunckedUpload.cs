@@ -51,7 +51,7 @@ namespace ixnevia.plugins
 
       // The task is not awaited, so upload returns at once and every callback and event fires on a
       // worker thread.
-      Task t = Task.Run(() => 
+      Task.Run(() =>
       {
         // Delegates are immutable, so handlers added or removed after this point do not affect
         // this upload.
