@@ -262,10 +262,10 @@ namespace ixnevia.plugins
         requestStream.Flush();
 
         // calculate progress %
-        float progress = (float)bytesUploadedSoFar / (float)fileStream.Length;
+        float progress = (float)bytesUploadedSoFar / fileStream.Length;
         // For 300000 of 1000000 bytes this gives 30. The int cast truncates, so 100 is reported
         // only after the last chunk.
-        progress = (float)(progress * 100);
+        progress = progress * 100;
         SafeOnProgress((int)progress);
 
         sw.Stop();
