@@ -159,7 +159,7 @@ namespace ixnevia.plugins
     const long kRequestTimeoutInMilliseconds = 10 * 60 * 1000; // 10 minutes
 
     // upload parameters
-    S3ChunkedUploader.Parameters _parameters;
+    Parameters _parameters;
 
     // optional: server reponse
     public string Response { get; set; }
